@@ -948,7 +948,7 @@ namespace MODTest
 
             int newVolume = (int)currentChannel.n_volume + tremoloValueFromTable;
             currentChannel.n_tremolopos += currentChannel.n_tremolocmd >> 4;
-            currentChannel.setHWVolume((uint)MODTools.clamp(newVolume, 0, 64));
+            currentChannel.setHWVolume((uint)clamp(newVolume, 0, 64));
         }
 
         /// <summary>
