@@ -476,7 +476,7 @@ namespace MODTest
                         pt_CheckMoreEffects(currentChannel);
                         pt_SetPeriod(currentChannel);
                     }
-                    else if (effect_ext(command) == 0xE5)
+                    else if (effect(command) == 0xE && effect_ext(command) == 0x5)
                     {
                         pt_DoSetFineTune(currentChannel);
                         pt_SetPeriod(currentChannel);
@@ -1032,6 +1032,7 @@ namespace MODTest
                 }
                 else
                 {
+                    m_bpm = speed;
                     m_mixer.setBPM(speed);
                 }
             }
@@ -1053,10 +1054,10 @@ namespace MODTest
         {
             if (m_tickCounter == 0)
             {
-                currentChannel.n_periode += (int)effect_y(currentChannel.n_cmd);
-                if (currentChannel.n_periode >= 856)
+                currentChannel.n_periode -= (int)effect_y(currentChannel.n_cmd);
+                if (currentChannel.n_periode < 113)
                 {
-                    currentChannel.n_periode = 856;
+                    currentChannel.n_periode = 113;
                 }
                 currentChannel.setHWPeriode(currentChannel.n_periode);
             }
@@ -1070,10 +1071,10 @@ namespace MODTest
         {
             if (m_tickCounter == 0)
             {
-                currentChannel.n_periode -= (int)effect_y(currentChannel.n_cmd);
-                if (currentChannel.n_periode < 113)
+                currentChannel.n_periode += (int)effect_y(currentChannel.n_cmd);
+                if (currentChannel.n_periode > 856)
                 {
-                    currentChannel.n_periode = 113;
+                    currentChannel.n_periode = 856;
                 }
                 currentChannel.setHWPeriode(currentChannel.n_periode);
             }

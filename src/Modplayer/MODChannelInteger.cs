@@ -73,11 +73,11 @@ namespace MODTest.Modplayer
         }
 
         //
-        // set hardware (or amiga) sample latch start
+        // set hardware (or amiga) sample latch start, in the position's 16.16 fixed point
         //
         public override void setHWSampleStart(uint start)
         {
-            m_currentPosition = start;
+            m_currentPosition = start << 16;
         }
         //
         // set repeat start cause we are looping this sample
