@@ -1333,8 +1333,8 @@ namespace MODTest
             stop();
             try
             {
-                FileStream fileStream = File.OpenRead(fileName);
-                BinaryReader binaryReader = new BinaryReader(fileStream);
+                using FileStream fileStream = File.OpenRead(fileName);
+                using BinaryReader binaryReader = new BinaryReader(fileStream);
                 m_songName = bytesToString(binaryReader.ReadBytes(20));
                 for (int i = 0; i < 31; i++)
                 {
@@ -1348,6 +1348,8 @@ namespace MODTest
                 }
                 m_songLength = binaryReader.ReadByte();
                 m_dummy = binaryReader.ReadByte();
+                // the old patterns don't fit the new song positions
+                m_patterns = null;
                 m_maxPatterns = 0;
                 for (int i = 0; i < 128; i++)
                 {

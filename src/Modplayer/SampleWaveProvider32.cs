@@ -76,7 +76,7 @@ namespace MODTest.Modplayer
             
             // Steps by two because each frame writes a left and a right value; an odd count leaves
             // the last slot unwritten.
-            for (int i = 0; i < sampleCount; i += 2 )
+            for (int i = 0; i + 1 < sampleCount; i += 2 )
             {
                 float valueLeft = 0;
                 // Channels 0 and 3 go left, 1 and 2 go right.
