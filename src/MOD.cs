@@ -76,7 +76,7 @@ namespace MODTest
         /// <summary>
         /// Sample frequency of the MOD file
         /// </summary>
-        const int m_sampleFrequency = 32000;
+        const int c_sampleFrequency = 32000;
 
         /// <summary>
         /// Enumeration of channel type
@@ -335,7 +335,7 @@ namespace MODTest
             m_maxPatterns = 0;
             m_isPlaying = false;
             m_bpm = 125;
-            m_mixer = new MODMixer(m_channels, m_sampleFrequency, m_bpm, this);
+            m_mixer = new MODMixer(m_channels, c_sampleFrequency, m_bpm, this);
             clearRuntimeVars();
         }
 
@@ -350,10 +350,10 @@ namespace MODTest
                 switch (channelType)
                 {
                     case e_channelType.C_FLOAT:
-                        m_channels[i] = new MODChannelFloat(this, m_sampleFrequency);
+                        m_channels[i] = new MODChannelFloat(this, c_sampleFrequency);
                         break;
                     case e_channelType.C_INTEGER:
-                        m_channels[i] = new MODChannelInteger(this, m_sampleFrequency);
+                        m_channels[i] = new MODChannelInteger(this, c_sampleFrequency);
                         break;
                     default:
                         break;

@@ -7,10 +7,10 @@ namespace MODTest.Modplayer
         // reference to the one provided by modplayer
         private IMODChannel[] m_channels;
         private SampleWaveProvider32 m_sampleWaveProvider;
-        private IMODTickHook m_tickHock;
-        public MODMixer(IMODChannel[] channels, int sampleFrequency, int bpm, IMODTickHook tickHock)
+        private IMODTickHook m_tickHook;
+        public MODMixer(IMODChannel[] channels, int sampleFrequency, int bpm, IMODTickHook tickHook)
         {
-            m_tickHock = tickHock;
+            m_tickHook = tickHook;
             this.setChannels(channels);
             // Order matters: channels and hook must be set before the provider is built from them.
             this.initAudio(sampleFrequency, bpm);
@@ -59,7 +59,7 @@ namespace MODTest.Modplayer
         private void initAudio(int sampleFrequency, int bpm)
         {
             // create sample player
-            m_sampleWaveProvider = new SampleWaveProvider32(m_channels, m_tickHock, sampleFrequency, bpm);
+            m_sampleWaveProvider = new SampleWaveProvider32(m_channels, m_tickHook, sampleFrequency, bpm);
             
             // set sample frequeny
             m_sampleWaveProvider.SetWaveFormat(sampleFrequency, 2);

@@ -10,11 +10,11 @@ namespace MODTest.Modplayer
     public class SampleWaveProvider32 : WaveProvider32
     {
         private IMODChannel[] m_channels;
-        private IMODTickHook m_tickHock;
+        private IMODTickHook m_tickHook;
         private int m_sampleFrequency;
         private float m_masterVolume;
         private long m_bigCounter;
-        private int m_pbm = 125;
+        private int m_bpm = 125;
         /// <summary>
         /// Exactly four entries, so muteChannel accepts channel indexes 0 to 3 only.
         /// </summary>
@@ -26,13 +26,13 @@ namespace MODTest.Modplayer
         // e.g. channels to handle, samples to play, delegates for tick and 
         // some audio DSP specifics like sample rate (frequency) and so on
         //
-        public SampleWaveProvider32(IMODChannel[] channels, IMODTickHook tickHock, int sampleFrequency, int bpm)
+        public SampleWaveProvider32(IMODChannel[] channels, IMODTickHook tickHook, int sampleFrequency, int bpm)
         {
             m_sampleFrequency = sampleFrequency;
             m_channels = channels;
-            m_tickHock = tickHock;
+            m_tickHook = tickHook;
             m_bigCounter = 0;
-            m_pbm = bpm;
+            m_bpm = bpm;
             m_masterVolume = 1.0f;
             this.muteCX[0] = this.muteCX[1] = this.muteCX[2] = this.muteCX[3] = false;
         }
@@ -55,7 +55,7 @@ namespace MODTest.Modplayer
         //
         public void setBPM(int bpm)
         {
-            m_pbm = bpm;
+            m_bpm = bpm;
         }
 
 
@@ -91,12 +91,12 @@ namespace MODTest.Modplayer
                 buffer[i + offset + 1] = valueRight * m_masterVolume;
 
                 // adjust this according to log speed
-                if (m_bigCounter >= m_sampleFrequency / ((2*m_pbm)/ 5))
+                if (m_bigCounter >= m_sampleFrequency / ((2*m_bpm)/ 5))
                 {
                     m_bigCounter = 0;
-                    if (m_tickHock != null)
+                    if (m_tickHook != null)
                     {
-                        m_tickHock.tick();
+                        m_tickHook.tick();
                     }
                 }
                 // The counter is per stereo frame, not per float written.
