@@ -81,7 +81,7 @@ namespace MODTest.Modplayer
 
             // The high nibble of the top byte and bits 12 to 15 join into one 8-bit value, e.g.
             // 0x10000C00 gives 0x1C.
-            uint lEffect = ( din >> 28 ) << 4 |  ( din >> 12 ) & 0x0f;
+            uint lSampleNumber = ( din >> 28 ) << 4 |  ( din >> 12 ) & 0x0f;
             // This field also holds the low nibble of the top byte, so only periods matching the
             // table exactly print a note name.
             uint lNote = ( din >> 16 ) & 0xFFF;
@@ -93,13 +93,13 @@ namespace MODTest.Modplayer
             {
                 // Periods not in the table, including zero, show a placeholder instead of a name.
                 value = sNoteTable.ContainsKey(lNote) ? sNoteTable[lNote] : " - ";
-                value += lEffect > 0 ? String.Format(" {0:X2}", lEffect) : " 00";
+                value += lSampleNumber > 0 ? String.Format(" {0:X2}", lSampleNumber) : " 00";
                 value += String.Format(" {0:X3}", lParameter);
             }
             else
             {
                 value = sNoteTable.ContainsKey(lNote) ? sNoteTable[lNote] : "...";
-                value += lEffect > 0 ? String.Format(" {0:X2}", lEffect) : " ..";
+                value += lSampleNumber > 0 ? String.Format(" {0:X2}", lSampleNumber) : " ..";
                 value += lParameter > 0 ? String.Format(" {0:X3}", lParameter) : " ...";
             }
             return value;
@@ -125,10 +125,10 @@ namespace MODTest.Modplayer
         // we could outsource those conversions into a string library
         //
 
-        protected string bytesToString(byte[] rawSongName)
+        protected string bytesToString(byte[] rawName)
         {
             string value = "";
-            foreach (byte c in rawSongName)
+            foreach (byte c in rawName)
             {
                 // Zero bytes are skipped anywhere in the buffer, not only at the end, and each
                 // byte maps straight to one char.
