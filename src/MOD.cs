@@ -1373,7 +1373,7 @@ namespace MODTest
                     {
                         for (int ch = 0; ch < 4; ch++)
                         {
-                            m_patterns[pat, row, ch] = (uint)endian(binaryReader.ReadUInt32());
+                            m_patterns[pat, row, ch] = endian(binaryReader.ReadUInt32());
                         }
                     }
                 }

@@ -66,7 +66,7 @@ namespace MODTest.Modplayer
                     if (this.m_currentPosition < n_length)
                     {
                         m_currentValue = data[(int)this.m_currentPosition];
-                        m_currentValue *= (float)this.m_hwVolume;
+                        m_currentValue *= this.m_hwVolume;
                         this.m_currentPosition += this.m_increment;
                     }
                 }
@@ -80,7 +80,7 @@ namespace MODTest.Modplayer
         //
         public override void setHWSampleStart(uint start)
         {
-            m_currentPosition = (float)start;
+            m_currentPosition = start;
         }
         //
         // (latch) set the repeat start of the current sample position
@@ -112,7 +112,7 @@ namespace MODTest.Modplayer
             // this constant needs to change in accordance to PAL/NTSC and firmware dependencies
             //
             int frequency = (int)(7093789f / (periode * 2f));
-            this.m_increment = (float)frequency / (float)m_sampleFrequency;
+            this.m_increment = (float)frequency / m_sampleFrequency;
             // A zero period makes the float division give infinity, which the int cast does not
             // turn into a usable frequency, so callers should avoid it.
             if (this.m_increment < 0)

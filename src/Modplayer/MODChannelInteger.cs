@@ -126,7 +126,7 @@ namespace MODTest.Modplayer
             for (int i = 0; i < 22; i++) // no upper bit is set in our dividend so we can start from zero
                 m_udiv.step();
             // put it into the increment
-            m_increment = (UInt16)m_udiv.quotient; ;
+            m_increment = (UInt16)m_udiv.quotient;
         }
 
         //

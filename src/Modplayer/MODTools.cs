@@ -117,7 +117,7 @@ namespace MODTest.Modplayer
         protected UInt32 endian(UInt32 din)
         {
             // Reverses all four bytes, e.g. 0x11223344 becomes 0x44332211.
-            return (UInt32)(((din) >> 24) | (((din) & (0x00FF0000)) >> 8)
+            return (((din) >> 24) | (((din) & (0x00FF0000)) >> 8)
                                           | (((din) & (0x0000FF00)) << 8) | ((din) << 24));
         }
 

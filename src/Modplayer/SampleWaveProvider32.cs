@@ -72,8 +72,6 @@ namespace MODTest.Modplayer
 
             float div16 = 65536; 
             
-            int frequency = WaveFormat.SampleRate;
-            
             // Steps by two because each frame writes a left and a right value; an odd count leaves
             // the last slot unwritten.
             for (int i = 0; i + 1 < sampleCount; i += 2 )
