@@ -160,18 +160,18 @@ namespace MODTest.Modplayer
         //
         // internal members
         //
-        private uint m_reminder;
+        private uint m_remainder;
         private uint m_quotient;
         private uint m_bitCounter;
-        private uint m_divident;
+        private uint m_dividend;
         private uint m_divider;
 
         //
         // gateway
         //
-        public uint reminder
+        public uint remainder
         {
-            get { return m_reminder; }
+            get { return m_remainder; }
         }
 
         public uint quotient
@@ -184,7 +184,7 @@ namespace MODTest.Modplayer
         //
         public longDivision()
         {
-            m_reminder = 0;
+            m_remainder = 0;
             m_quotient = 0;
             init(0,0,0);
         }
@@ -193,13 +193,13 @@ namespace MODTest.Modplayer
         // init the routine
         // call step until bitCounter == 0
         //
-        public void init(uint idivident, uint idivider, uint ibitCount)
+        public void init(uint idividend, uint idivider, uint ibitCount)
         {
-            m_divident = idivident;
+            m_dividend = idividend;
             m_divider = idivider;
             // Bits are read from this index down to zero, so step must run ibitCount + 1 times.
             m_bitCounter = ibitCount;
-            m_reminder = 0;
+            m_remainder = 0;
             m_quotient = 0;
 
         }
@@ -210,21 +210,21 @@ namespace MODTest.Modplayer
         public void step()
         {
             //
-            // reminder is shifted on the left while the dividend bits are taken from the top down
+            // remainder is shifted on the left while the dividend bits are taken from the top down
             //
-            // move the reminder up
-            m_reminder <<= 1;
+            // move the remainder up
+            m_remainder <<= 1;
             // clear the lowest bit
-            m_reminder &= ~1u;
+            m_remainder &= ~1u;
 
             // add bit from divdend
-            m_reminder |= (m_divident >> (int)m_bitCounter) & 1;
+            m_remainder |= (m_dividend >> (int)m_bitCounter) & 1;
 
             // A divider of zero always passes this test, setting every quotient bit.
-            if (m_reminder >= m_divider)
+            if (m_remainder >= m_divider)
             {
                 // remove divider
-                m_reminder -= m_divider;
+                m_remainder -= m_divider;
                 // adjust quotient
                 m_quotient |= (uint)1 << (int)m_bitCounter;
             }
